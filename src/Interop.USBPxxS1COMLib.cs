@@ -70,6 +70,12 @@ namespace USBPxxS1COMLib {
                     out object DataOutPtr);
     }
     
+    [System.Runtime.InteropServices.ComImportAttribute()]
+    [System.Runtime.InteropServices.GuidAttribute("3D0859E5-71BB-44C9-A97B-7A1CD6FDF31C")]
+    [System.Runtime.InteropServices.CoClassAttribute(typeof(USBPxxS1CtlClass))]
+    public interface USBPxxS1Ctl : IUSBPxxS1Ctl, _IUSBPxxS1CtlEvents_Event {
+    }
+    
     /// <summary>
     /// USBPxxS1Ctl Class
     /// </summary>
@@ -94,6 +100,19 @@ namespace USBPxxS1COMLib {
                     [Out()]
                     [MarshalAs(System.Runtime.InteropServices.UnmanagedType.Struct)]
                     out object DataOutPtr);
+        
+        public virtual extern event _IUSBPxxS1CtlEvents_DeviceConnectedEventHandler DeviceConnected;
+        
+        public virtual extern event _IUSBPxxS1CtlEvents_DeviceDisconnectedEventHandler DeviceDisconnected;
+    }
+    
+    [System.Runtime.InteropServices.ComEventInterfaceAttribute(typeof(_IUSBPxxS1CtlEvents), typeof(_IUSBPxxS1CtlEvents_EventProvider))]
+    [System.Runtime.InteropServices.ComVisibleAttribute(false)]
+    public interface _IUSBPxxS1CtlEvents_Event {
+        
+        event _IUSBPxxS1CtlEvents_DeviceConnectedEventHandler DeviceConnected;
+        
+        event _IUSBPxxS1CtlEvents_DeviceDisconnectedEventHandler DeviceDisconnected;
     }
     
     [System.Runtime.InteropServices.ComVisibleAttribute(false)]

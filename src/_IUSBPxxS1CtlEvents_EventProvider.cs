@@ -135,6 +135,33 @@ namespace USBPxxS1COMLib
             m_ConnectionPointContainer = ((System.Runtime.InteropServices.ComTypes.IConnectionPointContainer)(container));
         }
 
+        /// <summary>
+        /// Unadvises every helper still advised and releases the connection point; lets no
+        /// exception out.
+        /// </summary>
+        public void Finalize()
+        {
+            try
+            {
+                lock (this)
+                {
+                    if (m_ConnectionPoint != null)
+                    {
+                        foreach (_IUSBPxxS1CtlEvents_SinkHelper helper in m_aEventSinkHelpers)
+                        {
+                            m_ConnectionPoint.Unadvise(helper.m_dwCookie);
+                        }
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(m_ConnectionPoint);
+                        m_ConnectionPoint = null;
+                        m_aEventSinkHelpers = null;
+                    }
+                }
+            }
+            catch (System.Exception)
+            {
+            }
+        }
+
         public void Dispose()
         {
             this.Finalize();
