@@ -13,11 +13,9 @@ namespace USBPxxS1COMLib
 
         private void Init()
         {
-            System.Runtime.InteropServices.ComTypes.IConnectionPoint pCP = null;
             // The IID of the event interface that is looked up on the container.
-            System.Guid tmp = new System.Guid(new byte[] { 0xCD, 0xFE, 0xD6, 0x18, 0x56, 0xB9, 0x65, 0x41, 0x8F, 0x9F, 0xAA, 0x90, 0x9F, 0x21, 0x10, 0x95 });
-            m_ConnectionPointContainer.FindConnectionPoint(ref tmp, out pCP);
-            m_ConnectionPoint = ((System.Runtime.InteropServices.ComTypes.IConnectionPoint)(pCP));
+            System.Guid eventsIid = typeof(_IUSBPxxS1CtlEvents).GUID;
+            m_ConnectionPointContainer.FindConnectionPoint(ref eventsIid, out m_ConnectionPoint);
             m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
 
