@@ -31,11 +31,9 @@ namespace USBPxxS1COMLib
                         this.Init();
                     }
                     _IUSBPxxS1CtlEvents_SinkHelper helper = new _IUSBPxxS1CtlEvents_SinkHelper();
-                    int cookie = 0;
                     // Advise returns a cookie that must be stored on the helper, because Unadvise
                     // needs that same cookie to detach this sink.
-                    m_ConnectionPoint.Advise(helper, out cookie);
-                    helper.m_dwCookie = cookie;
+                    m_ConnectionPoint.Advise(helper, out helper.m_dwCookie);
                     helper.m_DeviceConnectedDelegate = value;
                     m_aEventSinkHelpers.Add(helper);
                 }
@@ -89,9 +87,7 @@ namespace USBPxxS1COMLib
                         this.Init();
                     }
                     _IUSBPxxS1CtlEvents_SinkHelper helper = new _IUSBPxxS1CtlEvents_SinkHelper();
-                    int cookie = 0;
-                    m_ConnectionPoint.Advise(helper, out cookie);
-                    helper.m_dwCookie = cookie;
+                    m_ConnectionPoint.Advise(helper, out helper.m_dwCookie);
                     helper.m_DeviceDisconnectedDelegate = value;
                     m_aEventSinkHelpers.Add(helper);
                 }
