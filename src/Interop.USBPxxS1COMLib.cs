@@ -27,15 +27,15 @@ namespace USBPxxS1COMLib {
         
         public _IUSBPxxS1CtlEvents_DeviceDisconnectedEventHandler m_DeviceDisconnectedDelegate;
         
-        public void DeviceConnected(int a) {
+        public void DeviceConnected(int Handle) {
             if ((this.m_DeviceConnectedDelegate != null)) {
-                this.m_DeviceConnectedDelegate(a);
+                this.m_DeviceConnectedDelegate(Handle);
             }
         }
         
-        public void DeviceDisconnected(int a) {
+        public void DeviceDisconnected(int Handle) {
             if ((this.m_DeviceDisconnectedDelegate != null)) {
-                this.m_DeviceDisconnectedDelegate(a);
+                this.m_DeviceDisconnectedDelegate(Handle);
             }
         }
         
