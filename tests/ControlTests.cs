@@ -15,7 +15,7 @@ public class ControlTests
     private _IUSBPxxS1CtlEvents_DeviceDisconnectedEventHandler Disconnected(string name) => handle => calls.Add(name + " disconnected " + handle);
 
     [Fact]
-    public void Job1_CommandGivesBackWhatTheModuleKept()
+    public void CommandGivesBackWhatTheModuleKept()
     {
         standIn.Connect(4);
         object dataIn = 42, none = null;
@@ -25,7 +25,7 @@ public class ControlTests
     }
 
     [Fact]
-    public void Job2_DeviceConnectedHandlerGetsTheHandle()
+    public void DeviceConnectedHandlerGetsTheHandle()
     {
         Control.DeviceConnected += Connected("a");
         standIn.Connect(5);
@@ -33,7 +33,7 @@ public class ControlTests
     }
 
     [Fact]
-    public void Job3_DeviceDisconnectedHandlerGetsTheHandleAndTheOtherIsNotCalled()
+    public void DeviceDisconnectedHandlerGetsTheHandleAndTheOtherIsNotCalled()
     {
         Control.DeviceConnected += Connected("a");
         Control.DeviceDisconnected += Disconnected("b");
@@ -42,7 +42,7 @@ public class ControlTests
     }
 
     [Fact]
-    public void Job4_RemovedHandlerIsNoLongerCalledWhileAnotherStays()
+    public void RemovedHandlerIsNoLongerCalledWhileAnotherStays()
     {
         var a = Disconnected("a");
         Control.DeviceDisconnected += a;
@@ -53,7 +53,7 @@ public class ControlTests
     }
 
     [Fact]
-    public void Job5_NoHandlerIsCalledAfterTheControlIsReleased()
+    public void NoHandlerIsCalledAfterTheControlIsReleased()
     {
         Control.DeviceConnected += Connected("a");
         Control.DeviceDisconnected += Disconnected("b");
